@@ -68,20 +68,20 @@ internal sealed class LocalInputServer
                 string key = lines[i].Substring(0, colon); if (headers.ContainsKey(key)) return;
                 headers[key] = lines[i].Substring(colon + 1).Trim();
             }
-            string origin, host, key2, upgrade, connection, version;
+            string origin, host, webSocketKey, upgrade, connection, version;
             bool valid = lines[0] == "GET /input HTTP/1.1" &&
                 headers.TryGetValue("Origin", out origin) && origin == this.origin &&
                 headers.TryGetValue("Host", out host) && host == "127.0.0.1:" + port &&
                 headers.TryGetValue("Upgrade", out upgrade) && upgrade.Equals("websocket", StringComparison.OrdinalIgnoreCase) &&
                 headers.TryGetValue("Connection", out connection) && connection.IndexOf("upgrade", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 headers.TryGetValue("Sec-WebSocket-Version", out version) && version == "13";
-            if (!valid || !headers.TryGetValue("Sec-WebSocket-Key", out key2)) { WriteHttpError(stream); return; }
-            byte[] key3;
-            try { key3 = Convert.FromBase64String(key2); } catch { WriteHttpError(stream); return; }
-            if (key3.Length != 16) { WriteHttpError(stream); return; }
+            if (!valid || !headers.TryGetValue("Sec-WebSocket-Key", out webSocketKey)) { WriteHttpError(stream); return; }
+            byte[] keyBytes;
+            try { keyBytes = Convert.FromBase64String(webSocketKey); } catch { WriteHttpError(stream); return; }
+            if (keyBytes.Length != 16) { WriteHttpError(stream); return; }
             string accept;
             using (SHA1 sha1 = SHA1.Create())
-                accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key2 + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(webSocketKey + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
             byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
             stream.Write(response, 0, response.Length);
             var serializer = new JavaScriptSerializer { MaxJsonLength = 16384, RecursionLimit = 16 };
