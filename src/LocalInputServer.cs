@@ -21,7 +21,7 @@ internal sealed class LocalInputServer
     internal LocalInputServer(string origin, int port, Func<Dictionary<string, object>, Dictionary<string, object>> receive, Action<Dictionary<string, object>> disconnected)
     { this.origin = origin; this.port = port; this.receive = receive; this.disconnected = disconnected; }
     internal void Start()
-    { listener = new TcpListener(IPAddress.Loopback, port); listener.Start(4); Task.Run((Action)AcceptLoop); }
+    { listener = new TcpListener(IPAddress.Loopback, port); listener.Start(4); Task.Run(AcceptLoop); }
     internal void Stop()
     {
         stopping = true; if (listener != null) listener.Stop();
